@@ -43,8 +43,8 @@ using (HttpTraceCollector.Begin(out var collector))
     }
     catch (HttpRequestException ex)
     {
-        detail = ex.GetType().Name;
         // No server there: the traced call has already been recorded as an error step.
+        detail = ex.GetType().Name;
     }
     HttpTraceCollector.Check(logger, "example", "first call", succeeded, detail);
     steps = collector.Snapshot();

@@ -1,8 +1,8 @@
 namespace Calravex.BranchAuth.Diagnostics;
 
 /// <summary>
-/// One recorded outgoing call, or a check stored as a pseudo-step. Every text is already redacted
-/// when the step is made, so a step can be logged or shown as it is.
+/// One recorded outgoing call, or a check stored as a pseudo-step. Its URL, headers, bodies and
+/// error are redacted when the step is made, so a step can be logged or shown as it is.
 /// </summary>
 /// <param name="Status">Null when the send threw; the log shows it as "error".</param>
 public sealed record HttpTraceStep(
