@@ -72,8 +72,18 @@ public sealed class HttpTraceHandler : DelegatingHandler
         }
 
         // Runs after the handler downstream has returned, so the response body download counts
-        // toward DurationMs; a cancellation here throws without recording a step.
-        var responseBody = await ReadAsync(response.Content, options.MaxBodyChars, cancellationToken).ConfigureAwait(false);
+        // toward DurationMs; a cancellation here throws without recording a step, and the
+        // response, which no caller will get, is disposed to release its connection.
+        string? responseBody;
+        try
+        {
+            responseBody = await ReadAsync(response.Content, options.MaxBodyChars, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
 
         Record(new HttpTraceStep(
             StartedUtc: startedUtc,

@@ -121,7 +121,9 @@ public static partial class HttpTraceRedactor
             }
             return sb.Append(']').ToString();
         }
-        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentException)
+        // A payload that is JSON but not an object throws InvalidOperationException from
+        // TryGetProperty, and is likewise described by its fingerprint alone.
+        catch (Exception ex) when (ex is JsonException or FormatException or ArgumentException or InvalidOperationException)
         {
             return $"[token #{digest}]";
         }
@@ -422,7 +424,8 @@ public static partial class HttpTraceRedactor
     /// <summary>
     /// True for long random-looking values that are safe to leave in a log because they
     /// are identifiers, not secrets: GUIDs, dotted names with short segments and
-    /// slash-separated paths with short segments.
+    /// slash-separated paths with short segments. A '+' or '=' marks standard base64, whose
+    /// alphabet also holds '/', so such a value is a secret and not a path.
     /// </summary>
     private static bool IsSafeOpaque(string value)
         => Guid.TryParse(value, out _)
@@ -431,6 +434,8 @@ public static partial class HttpTraceRedactor
                && value.Length < 80
                && value.Split('.', StringSplitOptions.None).All(s => s.Length < 24))
            || (value.Contains('/', StringComparison.Ordinal)
+               && !value.Contains('=', StringComparison.Ordinal)
+               && !value.Contains('+', StringComparison.Ordinal)
                && value.Split('/', StringSplitOptions.None).All(s => s.Length < 20));
 
     private static string Normalize(string name)

@@ -19,6 +19,8 @@ public sealed class RedactorTests
         Assert.Matches(@"^\[token #[0-9a-f]{8}\]$",
             HttpTraceRedactor.DescribeToken("eyJhbGciOiJub25lIn0.eyJzdWIiOiJib2IiLCJleHAiOjEuNX0.c2lnbmF0dXJl"));
         Assert.Equal("[token: empty]", HttpTraceRedactor.DescribeToken(""));
+        // A payload that is JSON but not an object is fingerprinted too, not thrown on.
+        Assert.Matches(@"^Bearer \[token #[0-9a-f]{8}\]$", HttpTraceRedactor.RedactAuthorization("Bearer abcde.WzFd.xyz"));
     }
 
     [Fact]
@@ -52,8 +54,10 @@ public sealed class RedactorTests
         Assert.Equal("grant_type=password&password=[redacted]&refresh_token=[redacted]",
             HttpTraceRedactor.RedactBody("application/x-www-form-urlencoded", "grant_type=password&password=pw&refresh_token=rt", 1000));
 
-        const string kept = "3f2504e0-4f89-11d3-9a0c-0305e82c3301 service.internal.example.cluster.local";
+        const string kept = "3f2504e0-4f89-11d3-9a0c-0305e82c3301 service.internal.example.cluster.local /api/v1/branches/12345/accounts";
         Assert.Equal(kept + " [redacted]", HttpTraceRedactor.RedactText(kept + " " + Samples.Opaque));
+        // Standard base64 holds '/' too, so a key with short slash-cut parts is still a secret.
+        Assert.Equal("key [redacted]", HttpTraceRedactor.RedactText("key k3J9/aB+q7/xZ1mN0pQ/rS8tU2vW/yZ4bC6dE8fG1h="));
 
         Assert.True(HttpTraceRedactor.IsBinary("image/png"));
         Assert.False(HttpTraceRedactor.IsBinary("application/problem+json"));
