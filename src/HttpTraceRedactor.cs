@@ -143,7 +143,7 @@ public static partial class HttpTraceRedactor
         }
         // For a non-Bearer scheme, only the scheme name is kept. A value with no space, or one
         // starting with a space, becomes just the marker.
-        return space > 0 ? value[..space] + " [redacted]" : Redacted;
+        return space > 0 ? value[..space] + " " + Redacted : Redacted;
     }
 
     /// <summary>Redact all header values in SDK-controlled inspection text.</summary>
@@ -402,7 +402,7 @@ public static partial class HttpTraceRedactor
         {
             // The value is replaced inside the original encoded text, so the name part stays
             // byte-for-byte intact.
-            return pair[..eq] + "=[redacted]";
+            return pair[..eq] + "=" + Redacted;
         }
         // "assertion" carries a signed JWT (a client or grant assertion), so it is described like
         // a token rather than passed through.
