@@ -76,8 +76,8 @@ public sealed class HttpTraceCollector
     public static void Check(ILogger logger, string service, string what, bool passed, string detail)
     {
         // Outside a Begin scope checks are neither stored nor logged, not just unstored.
-        var result = Current;
-        if (result == null) return;
+        var collector = Current;
+        if (collector == null) return;
 
         // A check is stored as a pseudo-step: passed maps to 200 and failed to 403, which
         // WriteCheck turns back into passed or refused.
@@ -94,9 +94,9 @@ public sealed class HttpTraceCollector
             ResponseHeaders: null,
             ResponseBody: null,
             Error: null,
-            TraceId: Activity.Current?.TraceId.ToHexString() ?? result.TraceId);
+            TraceId: Activity.Current?.TraceId.ToHexString() ?? collector.TraceId);
 
-        result.Add(step);
+        collector.Add(step);
         // A null logger still records the step on the trace, only the log line is skipped.
         if (logger != null) HttpTraceLog.WriteCheck(logger, step);
     }

@@ -440,16 +440,16 @@ public static partial class HttpTraceRedactor
 
     private static string Normalize(string name)
     {
-        var sb = new char[name.Length];
+        var chars = new char[name.Length];
         var n = 0;
         foreach (var ch in name)
         {
             if (char.IsLetterOrDigit(ch))
             {
-                sb[n++] = char.ToLowerInvariant(ch);
+                chars[n++] = char.ToLowerInvariant(ch);
             }
         }
-        return new string(sb, 0, n);
+        return new string(chars, 0, n);
     }
 
     private static string Flatten(JsonElement value) => value.ValueKind switch
