@@ -271,7 +271,7 @@ public static partial class HttpTraceRedactor
         if (ct.Length == 0)
         {
             // An empty content type is inspected as text, not skipped as binary.
-            return false; // no content type: nothing to decode as, so inspect it
+            return false;
         }
         return !ct.StartsWith("text/", StringComparison.Ordinal)
                && !ct.Contains("json", StringComparison.Ordinal)
